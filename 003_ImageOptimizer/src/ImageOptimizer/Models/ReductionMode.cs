@@ -1,0 +1,7 @@
+namespace ImageOptimizer.Models;
+
+public enum ReductionMode
+{
+    Minimal = 0,
+    Intermediary = 1
+}
