@@ -60,7 +60,7 @@ public sealed class SkiaSharpImageProcessor : IImageProcessor
                     newHeight = (int)(rotated.Height * scale);
                     break;
                 }
-            case ResizeMode.Crop:
+            case ResizeMode.Stretch:
                 {
                     // Use the target dimensions exactly
                     newWidth = options.MaxWidth;

@@ -121,14 +121,14 @@ public class ImageOptimizationService: IImageOptimizationService
         ReductionMode.Minimal => new ImageResizeOptionsBuilder()
             .WithQuality( 70 )
             .WithOutputFormat( ImageFormat.Jpeg )
-            .WithResizeMode( ResizeMode.Max )
+            .WithResizeMode( ResizeMode.Fit )
             .Build(),
         ReductionMode.Intermediary => new ImageResizeOptionsBuilder()
             .WithQuality( 60 )
             .WithMaxWidth( 1920 )
             .WithMaxHeight( 1080 )
             .WithOutputFormat( ImageFormat.Jpeg )
-            .WithResizeMode( ResizeMode.Max )
+            .WithResizeMode( ResizeMode.Fit )
             .Build(),
         _ => throw new ArgumentOutOfRangeException( nameof( mode ) )
     };
