@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Resources;
+using ImageMagick;
 using Microsoft.Extensions.DependencyInjection;
 using NorteRel.Imaging.Abstractions;
 using NorteRel.Imaging.Providers.SkiaSharp;
@@ -73,6 +74,37 @@ public class SkiaSharpImageProcessorTests
 
         Assert.Equal(string.Format(resources.GetString("ResizeMode_NotSupported")!, (ResizeMode)99), mode.Message);
         Assert.Equal(string.Format(resources.GetString("OutputFormat_NotSupported")!, (ImageFormat)99), format.Message);
+    }
+
+    [Theory]
+    [InlineData(OrientationType.LeftTop)]
+    [InlineData(OrientationType.RightTop)]
+    [InlineData(OrientationType.RightBottom)]
+    [InlineData(OrientationType.LeftBottom)]
+    public async Task RotatingExifOrientations_ComeOutAsAutoOrientPutsThem(OrientationType orientation)
+    {
+        using var source = new MagickImage(MagickColors.White, 40, 20);
+        using var corner = new MagickImage(MagickColors.Red, 10, 10);
+        source.Composite(corner, 0, 0);
+        var exif = new ExifProfile();
+        exif.SetValue(ExifTag.Orientation, (ushort)orientation);
+        source.SetProfile(exif);
+        source.Orientation = orientation;
+        source.Quality = 100;
+        var jpeg = source.ToByteArray(MagickFormat.Jpeg);
+
+        using var expected = new MagickImage(jpeg);
+        expected.AutoOrient();
+        using var expectedPixels = expected.GetPixels();
+        using var output = await _processor.ProcessAsync(jpeg, new ImageResizeOptions { OutputFormat = ImageFormat.Png });
+        using var actual = SKBitmap.Decode(output);
+
+        Assert.Equal((20, 40), (actual.Width, actual.Height));
+        foreach (var (x, y) in new[] { (3, 3), (16, 3), (3, 36), (16, 36) })
+        {
+            var expectedRed = expectedPixels.GetPixel(x, y).ToColor()!.G < 128;
+            Assert.True(expectedRed == actual.GetPixel(x, y).Green < 128, $"{orientation} at ({x}, {y})");
+        }
     }
 
     [Fact]

@@ -152,14 +152,14 @@ public sealed class SkiaSharpImageProcessor : IImageProcessor
                 canvas.Translate(0, h);
                 canvas.Scale(1, -1);
                 canvas.RotateDegrees(270);
-                canvas.Translate(-w, 0);
+                canvas.Translate(-h, 0);
                 break;
             case SKEncodedOrigin.RightTop:
                 canvas.Translate(w, 0);
                 canvas.RotateDegrees(90);
                 break;
             case SKEncodedOrigin.RightBottom:
-                canvas.Translate(w, 0);
+                canvas.Translate(w, h);
                 canvas.RotateDegrees(90);
                 canvas.Scale(-1, 1);
                 break;
