@@ -10,7 +10,7 @@ internal static class TestImages
     /// <summary>
     /// Encodes a <paramref name="width"/> x <paramref name="height"/> picture with a gradient and a few shapes.
     /// </summary>
-    public static byte[] Make(int width, int height, SKEncodedImageFormat format, int quality = 95)
+    public static byte[] Make(int width, int height, SKEncodedImageFormat format)
     {
         using var bitmap = new SKBitmap(width, height);
         using (var canvas = new SKCanvas(bitmap))
@@ -27,7 +27,7 @@ internal static class TestImages
         }
 
         using var image = SKImage.FromBitmap(bitmap);
-        using var data = image.Encode(format, quality);
+        using var data = image.Encode(format, 95);
         return data.ToArray();
     }
 
