@@ -29,5 +29,6 @@ public class ImageResizeOptionsBuilderTests
 
         Assert.Equal(100, options.MaxWidth);
         Assert.Equal(int.MaxValue, options.MaxHeight);
+        Assert.Equal(ImageFormat.Jpeg, options.OutputFormat);
     }
 }

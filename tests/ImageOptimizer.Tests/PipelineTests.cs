@@ -1,4 +1,5 @@
 using ImageMagick;
+using ImageMagick.Drawing;
 using ImageOptimizer.Models;
 using ImageOptimizer.Services;
 using ImageOptimizer.Services.FileCount;
@@ -21,12 +22,19 @@ public class PipelineTests : IDisposable
     public void TagService_WritesAndReadsBackTheTag(string name, SKEncodedImageFormat format)
     {
         var file = Path.Combine(_folder, name);
-        File.WriteAllBytes(file, TestImages.Make(40, 20, format));
+        var original = TestImages.Make(40, 20, format);
+        File.WriteAllBytes(file, original);
 
         _tags.WriteTag(file, "v1:Minimal");
 
         Assert.True(_tags.HasTag(file, "v1:Minimal"));
         Assert.False(_tags.HasTag(file, "v1:Intermediary"));
+
+        _tags.WriteTag(file, "v1:Intermediary");
+
+        Assert.True(_tags.HasTag(file, "v1:Intermediary"));
+        Assert.False(_tags.HasTag(file, "v1:Minimal"));
+        Assert.True(File.ReadAllBytes(file).AsSpan().EndsWith(original.AsSpan(original.Length / 2)), "the image data is re-encoded");
     }
 
     [Fact]
@@ -54,6 +62,25 @@ public class PipelineTests : IDisposable
 
         Assert.Equal((0, 2, 0L, 2L), (result.ProcessedFiles, result.SkippedFiles, result.SavedBytes, done));
         Assert.All(Directory.GetFiles(_folder), f => Assert.Equal(SKBitmap.Decode(png).Pixels, SKBitmap.Decode(File.ReadAllBytes(f)).Pixels));
+    }
+
+    [Fact]
+    public async Task ProcessFolder_KeepsAShrunkPngAPngWithItsTransparency()
+    {
+        var file = Path.Combine(_folder, "a.png");
+        using (var image = new MagickImage(MagickColors.Transparent, 64, 64))
+        {
+            new Drawables().FillColor(MagickColors.Red).Rectangle(0, 0, 31, 63).Draw(image);
+            image.Quality = 0; // stored without compression, so that it shrinks
+            image.Write(file, MagickFormat.Png);
+        }
+        var service = new ImageOptimizationService(new SkiaSharpImageProcessor(), _tags);
+
+        var result = await service.ProcessFolderAsync(_folder, ["png"], ReductionMode.Minimal, 1, _ => { });
+
+        using var bitmap = SKBitmap.Decode(file);
+        Assert.Equal((1, SKEncodedImageFormat.Png), (result.ProcessedFiles, TestImages.Info(File.ReadAllBytes(file)).Format));
+        Assert.Equal((SKColors.Red, (byte)0), (bitmap.GetPixel(0, 0), bitmap.GetPixel(63, 0).Alpha));
     }
 
     [Fact]

@@ -19,7 +19,7 @@ public sealed class ImageResizeOptionsBuilder
     private int _maxWidth = int.MaxValue;
     private int _maxHeight = int.MaxValue;
     private int _quality = 80;
-    private ImageFormat _outputFormat;
+    private ImageFormat _outputFormat = ImageFormat.Jpeg;
     private ResizeMode _resizeMode = ResizeMode.Fit;
 
     /// <summary>

@@ -120,14 +120,14 @@ public class ImageOptimizationService: IImageOptimizationService
     {
         ReductionMode.Minimal => new ImageResizeOptionsBuilder()
             .WithQuality( 70 )
-            .WithOutputFormat( ImageFormat.Jpeg )
+            .WithOutputFormat( ImageFormat.Original )
             .WithResizeMode( ResizeMode.Fit )
             .Build(),
         ReductionMode.Intermediary => new ImageResizeOptionsBuilder()
             .WithQuality( 60 )
             .WithMaxWidth( 1920 )
             .WithMaxHeight( 1080 )
-            .WithOutputFormat( ImageFormat.Jpeg )
+            .WithOutputFormat( ImageFormat.Original )
             .WithResizeMode( ResizeMode.Fit )
             .Build(),
         _ => throw new ArgumentOutOfRangeException( nameof( mode ) )

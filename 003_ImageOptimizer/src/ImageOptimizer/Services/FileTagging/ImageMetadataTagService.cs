@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+using System.IO.Hashing;
 using System.Text;
 using ImageMagick;
 
@@ -77,16 +79,16 @@ public sealed class ImageMetadataTagService : IFileTagService
                 IExifProfile? profile = image.GetExifProfile() ?? new ExifProfile();
                 byte[] bytes = Encoding.UTF8.GetBytes(tag);
                 profile.SetValue(ExifTag.UserComment, bytes);
-                image.SetProfile(profile);
-                image.Write(filePath, MagickFormat.Jpeg);
+                // Only the EXIF segment is replaced, so the image itself is not re-encoded
+                File.WriteAllBytes(filePath, SetJpegExif(File.ReadAllBytes(filePath), profile.ToByteArray()!));
                 break;
             }
 
             case ".png":
             {
-                // Attribute-based approach for PNG (standard "comment" tag key)
-                image.SetAttribute("comment", tag);
-                image.Write(filePath, MagickFormat.Png);
+                // Attribute-based approach for PNG (standard "comment" tag key, read back from its tEXt chunk)
+                // Only the tEXt chunk is replaced, so the image itself is not re-encoded
+                File.WriteAllBytes(filePath, SetPngText(File.ReadAllBytes(filePath), "comment", tag));
                 break;
             }
         }
@@ -95,6 +97,68 @@ public sealed class ImageMetadataTagService : IFileTagService
     // -----------------------------------------------------------------------
     // Helpers — not part of IFileTagService, kept private
     // -----------------------------------------------------------------------
+
+    /// <summary>
+    /// Returns <paramref name="jpeg"/> with its EXIF APP1 segment replaced by <paramref name="exif"/>,
+    /// placed after any APP0 (JFIF) segment; all other bytes are kept as they are.
+    /// </summary>
+    private static byte[] SetJpegExif(byte[] jpeg, byte[] exif)
+    {
+        using MemoryStream output = new();
+        output.Write(jpeg, 0, 2);
+        int position = 2;
+        bool written = false;
+
+        // Walk the marker segments up to the start of scan (SOS)
+        while (jpeg[position + 1] != 0xDA)
+        {
+            int length = 2 + (jpeg[position + 2] << 8 | jpeg[position + 3]);
+            if (!written && jpeg[position + 1] != 0xE0)
+            {
+                output.Write([0xFF, 0xE1, (byte)((exif.Length + 2) >> 8), (byte)(exif.Length + 2)]);
+                output.Write(exif);
+                written = true;
+            }
+
+            if (jpeg[position + 1] != 0xE1 || !jpeg.AsSpan(position + 4).StartsWith("Exif\0\0"u8))
+                output.Write(jpeg, position, length);
+            position += length;
+        }
+
+        output.Write(jpeg, position, jpeg.Length - position);
+        return output.ToArray();
+    }
+
+    /// <summary>
+    /// Returns <paramref name="png"/> with a <c>tEXt</c> chunk holding <paramref name="text"/> under
+    /// <paramref name="keyword"/> right after the IHDR chunk, in place of any older one; all other chunks are kept as they are.
+    /// </summary>
+    private static byte[] SetPngText(byte[] png, string keyword, string text)
+    {
+        using MemoryStream output = new();
+        byte[] chunk = Encoding.Latin1.GetBytes("tEXt" + keyword + "\0" + text);
+        output.Write(png, 0, 8);
+        int position = 8;
+
+        while (position < png.Length)
+        {
+            int length = 12 + BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(position));
+            if (!png.AsSpan(position + 4).StartsWith(chunk.AsSpan(0, 5 + keyword.Length)))
+                output.Write(png, position, length);
+            if (position == 8)
+            {
+                byte[] number = new byte[4];
+                BinaryPrimitives.WriteInt32BigEndian(number, chunk.Length - 4);
+                output.Write(number);
+                output.Write(chunk);
+                BinaryPrimitives.WriteUInt32BigEndian(number, Crc32.HashToUInt32(chunk));
+                output.Write(number);
+            }
+            position += length;
+        }
+
+        return output.ToArray();
+    }
 
     /// <summary>Reads the UserComment EXIF field from an already-loaded JPEG image.</summary>
     private static string? ReadJpegTag(MagickImage image)
