@@ -1,9 +1,5 @@
 namespace ImageOptimizer.Services.FileTagging;
 
-// ---------------------------------------------------------------------------
-// Abstraction: IFileTagService
-// ---------------------------------------------------------------------------
-
 /// <summary>
 /// Interface for writing and reading an optimization tag inside a file's metadata.
 /// </summary>
