@@ -7,7 +7,7 @@ namespace ImageOptimizer.Services.FileTagging;
 
 /// <summary>
 /// Concrete implementation of <see cref="IFileTagService"/> that stores a tag inside a file's
-/// image metadata using ImageMagick.NET.
+/// image metadata using Magick.NET.
 ///
 /// <para>
 /// The tag is stored as a comment read/written directly on the image
